@@ -2,6 +2,7 @@ using System;
 using HarmonyLib;
 using LanleRel.ProtectSpawnerFarms.Common;
 using LanleRel.ProtectSpawnerFarms.Domain;
+using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Patches;
 
