@@ -78,9 +78,10 @@ namespace LanleRel.ProtectSpawnerFarms
                 ReloadConfigIfChanged();
             }
 
-            // Both run every frame, whether or not the config check fired.
+            // All three run every frame, whether or not the config check fired.
             Domain.ServerGuard.Update();
             Domain.SpawnerProtection.Update();
+            Domain.Networking.ProtectionSync.Update();
         }
 
         private void OnDestroy()

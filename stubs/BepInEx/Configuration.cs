@@ -72,7 +72,7 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
+        public override string ToDescriptionString() => FormattableString.Invariant($"# Acceptable value range: From {MinValue} to {MaxValue}");
     }
 
     public sealed class SettingChangedEventArgs : EventArgs

@@ -164,11 +164,13 @@ namespace ServerSync
         /// <summary>Leaving a server: every entry gets the player's own value back.</summary>
         private void ResetToLocal()
         {
-            foreach (OwnConfigEntryBase entry in allConfigs.Where(e => e.LocalBaseValue != null))
+            List<OwnConfigEntryBase> restored = allConfigs.Where(e => e.LocalBaseValue != null).ToList();
+            foreach (OwnConfigEntryBase entry in restored)
             {
                 Apply(entry, TomlTypeConverter.ConvertToString(entry.LocalBaseValue, entry.BaseConfig.SettingType));
                 entry.LocalBaseValue = null;
             }
+            if (restored.Count > 0) Log.LogInfo($"Restored {restored.Count} local configs for {DisplayName ?? Name}");
             serverValues.Clear();
             SetSourceOfTruth(true);
         }
