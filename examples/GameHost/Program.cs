@@ -90,6 +90,7 @@ public static class Program
             holder.AddComponent(type);
             loaded.Add(holder);
         }
+        Console.WriteLine($"[host] {PatchedMethods()} methods patched");
         return loaded;
     }
 
@@ -103,8 +104,9 @@ public static class Program
         }
         foreach (GameObject plugin in plugins) UnityEngine.Object.Destroy(plugin);
         Engine.Frame(0f);
-        int patched = Harmony.GetAllPatchedMethods().Count(method => Harmony.GetPatchInfo(method) is { } info
-            && info.Prefixes.Count + info.Postfixes.Count + info.Transpilers.Count + info.Finalizers.Count > 0);
-        Console.WriteLine($"[host] quit, {patched} methods still patched");
+        Console.WriteLine($"[host] quit, {PatchedMethods()} methods still patched");
     }
+
+    private static int PatchedMethods() => Harmony.GetAllPatchedMethods().Count(method => Harmony.GetPatchInfo(method) is { } info
+        && info.Prefixes.Count + info.Postfixes.Count + info.Transpilers.Count + info.Finalizers.Count > 0);
 }
