@@ -158,6 +158,8 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(m_typedValue, value)) return;
                 m_typedValue = value;
+                // The file keeps what was set, whatever the handlers then do with the entry.
+                ConfigFile.SaveChange();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
             }
@@ -269,11 +271,12 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase entry)
+        internal void SaveChange()
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet && !m_reloading) Save();
         }
+
+        internal void OnSettingChanged(object sender, ConfigEntryBase entry) => SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
     }
 
     /// <summary>Turns setting values into the text the file holds, and back.</summary>

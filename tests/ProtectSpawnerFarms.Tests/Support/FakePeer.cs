@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -20,6 +21,7 @@ internal sealed class FakePeer : IDisposable
     public readonly long Uid = Random.Shared.NextInt64(1, 1_000_000_000L);
     public readonly ConcurrentQueue<string> Received = new();
     public long ServerUid;
+    public long ClientUid;
     public int Error = -1;
 
     private FakePeer(ZSocket socket)
@@ -50,7 +52,7 @@ internal sealed class FakePeer : IDisposable
     }
 
     /// <summary>Joins a server as a player; a version, if given, is what its plugin reports.</summary>
-    public static FakePeer Join(int port, string account, string version)
+    public static FakePeer Join(int port, string account, string version, string playerName = null)
     {
         var peer = new FakePeer(ZSocket.Connect("127.0.0.1", port, account));
         peer.m_rpc.Register<ZPackage>("PeerInfo", (_, pkg) => peer.ServerUid = pkg.ReadLong());
@@ -59,7 +61,7 @@ internal sealed class FakePeer : IDisposable
         peer.m_rpc.Invoke("PeerInfo", Package(p =>
         {
             p.Write(peer.Uid);
-            p.Write(account);
+            p.Write(playerName ?? account);
         }));
         return peer;
     }
@@ -68,13 +70,17 @@ internal sealed class FakePeer : IDisposable
     public static FakePeer Serve(TcpListener listener, string version)
     {
         var peer = new FakePeer(ZSocket.Accept(listener, "Server"));
-        peer.m_rpc.Register<ZPackage>("PeerInfo", (rpc, _) => rpc.Invoke("PeerInfo", Package(p =>
+        peer.m_rpc.Register<ZPackage>("PeerInfo", (rpc, info) =>
         {
-            p.Write(peer.Uid);
-            p.Write("Elsewhere");
-            p.Write(42L);
-            p.Write(0);
-        })));
+            peer.ClientUid = info.ReadLong();
+            rpc.Invoke("PeerInfo", Package(p =>
+            {
+                p.Write(peer.Uid);
+                p.Write("Elsewhere");
+                p.Write(42L);
+                p.Write(0);
+            }));
+        });
         peer.Start();
         peer.m_rpc.Invoke("ProtectSpawnerFarms_VersionCheck", Package(p => p.Write(version)));
         return peer;
@@ -97,12 +103,12 @@ internal sealed class FakePeer : IDisposable
 
     public void Invoke(string method, params object[] parameters) => m_rpc.Invoke(method, parameters);
 
-    /// <summary>A routed call from this peer to the server, as ZRoutedRpc sends it.</summary>
-    public void InvokeRouted(string method, ZPackage parameter)
+    /// <summary>A routed call from this peer, to the server unless another target is given, as ZRoutedRpc sends it.</summary>
+    public void InvokeRouted(string method, ZPackage parameter, long? target = null)
     {
         var data = new ZRoutedRpc.RoutedRPCData
         {
-            m_msgID = Uid + 1, m_senderPeerID = Uid, m_targetPeerID = ServerUid, m_targetZDO = ZDOID.None, m_methodHash = method.GetStableHashCode()
+            m_msgID = Uid + 1, m_senderPeerID = Uid, m_targetPeerID = target ?? ServerUid, m_targetZDO = ZDOID.None, m_methodHash = method.GetStableHashCode()
         };
         ZRpc.Serialize(new object[] { parameter }, ref data.m_parameters);
         var pkg = new ZPackage();
@@ -110,7 +116,7 @@ internal sealed class FakePeer : IDisposable
         m_rpc.Invoke("RoutedRPC", pkg);
     }
 
-    public bool Connected => m_socket.IsConnected();
+    public bool Got(string routedMethod) => Received.Contains("routed " + routedMethod.GetStableHashCode());
 
     public static bool WaitUntil(Func<bool> condition, double seconds = 20)
     {
