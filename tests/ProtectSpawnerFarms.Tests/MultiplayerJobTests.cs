@@ -176,6 +176,10 @@ public class MultiplayerJobTests
         server.WaitFor("Alice protected Spawner_GreydwarfNest@3.0,0.0,0.0.");
         Eventually(carl, "objects", l => Has(l, "Spawner_GreydwarfNest at (3, 0, 0) health 100000 ") && Has(l, "Rock"));
 
+        int mark = carl.Mark();
+        carl.Send("hit 500", "objects");
+        carl.WaitFor("Spawner_GreydwarfNest at (3, 0, 0) health 99500 ", mark);
+        Eventually(carl, "objects", l => Has(l, "Spawner_GreydwarfNest at (3, 0, 0) health 100000 "));
         carl.Send("hit 100000");
         server.WaitFor("Refused to destroy 1 protected spawner(s), from player");
         Assert.Contains(server.Command("objects"), l => l.Contains("Spawner_GreydwarfNest at (3, 0, 0) health 100000 owner Carl"));
@@ -197,6 +201,8 @@ public class MultiplayerJobTests
             using HostProcess bob = Player(port, "Bob");
             Protect(alice);
             Eventually(bob, "hover", l => l.Contains("[hover] <color=#8fd3ff>Protected by Alice</color>"));
+            Assert.Contains(Eventually(alice, "status", l => l.Count > 0),
+                l => l.Contains("| \"Protecting spawner\" | \"A protected spawner is near. Damage to it is blocked while you stay close.\" | icon ProtectSpawnerFarms_Protecting 64x64"));
             alice.Send("compendium");
             Assert.Contains("[text] Saved on the spawners themselves. The server doesn't have the mod, so this lists the protected spawners you have been near on this server.",
                 alice.Command("topic Protected spawners"));

@@ -214,7 +214,7 @@ public class SinglePlayerJobTests
         string output = Run(World(TempDir()), "compendium", "topic Protected spawners",
             "spawn Spawner_GreydwarfNest 3 0 0", "spawn BonePileSpawner 20 0 5", "inventory open", "wait 0.5", "click Protect", "goto 18 0 5", "wait 0.6",
             "click Protect", "goto 0 0 0", "hit 10", "wait 0.6", "compendium", "topic Protected spawners", "wait 0.3", "buttons",
-            "click Show on map (20, 5)", "wait 0.3", "map", "compendium", "topic Welcome", "wait 0.3", "buttons");
+            "click Show on map (20, 5)", "wait 0.3", "buttons", "map", "compendium", "topic Welcome", "wait 0.3", "buttons");
 
         Assert.Equal(new[] { "[topic] Welcome", "[topic] Protected spawners", "[topic] Crafting", "[topic] Building" }, After(output, "compendium"));
         Assert.Contains("[text] No protected spawners found yet. Open your inventory next to a spawner and click the shield.", After(output, "topic Protected spawners"));
@@ -228,7 +228,8 @@ public class SinglePlayerJobTests
         Assert.Contains("[button] ProtectSpawnerFarms_ShowOnMap | label \"Show on map (3, 0)\"", buttons);
         Assert.Contains("[button] ProtectSpawnerFarms_ShowOnMap | label \"Show on map (20, 5)\"", buttons);
         Assert.Contains("[map pin] Icon3 \"Bone pile\" at (20, 0, 5)", After(output, "click Show on map (20, 5)"));
+        Assert.Empty(After(output, "buttons", 2));
         Assert.Equal(new[] { "[pin] Icon3 \"Bone pile\" at (20, 0, 5)" }, After(output, "map"));
-        Assert.DoesNotContain(After(output, "buttons", 2), l => l.Contains("ShowOnMap"));
+        Assert.DoesNotContain(After(output, "buttons", 3), l => l.Contains("ShowOnMap"));
     }
 }
