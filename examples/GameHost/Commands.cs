@@ -59,8 +59,6 @@ public sealed class Commands
 
     private static Vector3 Position(string[] words, int first) => new(Number(words[first]), Number(words[first + 1]), Number(words[first + 2]));
 
-    private static string Show(Vector3 v) => FormattableString.Invariant($"({v.x:0.##}, {v.y:0.##}, {v.z:0.##})");
-
     private static Player LocalPlayer() => Player.m_localPlayer ? Player.m_localPlayer : throw new InvalidOperationException("no local player");
 
     private static void Spawn(string prefabName, Vector3 position)
@@ -68,7 +66,7 @@ public sealed class Commands
         GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefabName) : null;
         if (!prefab) throw new InvalidOperationException($"no prefab {prefabName}");
         GameObject spawned = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
-        Console.WriteLine($"[host] spawned {prefabName} {spawned.GetComponent<ZNetView>().GetZDO()?.m_uid} at {Show(position)}");
+        Console.WriteLine($"[host] spawned {prefabName} {spawned.GetComponent<ZNetView>().GetZDO()?.m_uid} at {Utils.Show(position)}");
     }
 
     /// <summary>Who owns what: this peer, the players whose characters are known, or the server.</summary>
@@ -93,7 +91,7 @@ public sealed class Commands
             string health = prefab && prefab.TryGetComponent(out Destructible destructible)
                 ? zdo.GetFloat(ZDOVars.s_health, destructible.m_health).ToString("0.##", CultureInfo.InvariantCulture)
                 : "-";
-            Console.WriteLine($"[object] {zdo.m_uid} {(prefab ? prefab.name : "?")} at {Show(zdo.GetPosition())} health {health} owner {OwnerName(zdo.GetOwner())}");
+            Console.WriteLine($"[object] {zdo.m_uid} {(prefab ? prefab.name : "?")} at {Utils.Show(zdo.GetPosition())} health {health} owner {OwnerName(zdo.GetOwner())}");
         }
     }
 
@@ -110,7 +108,7 @@ public sealed class Commands
     private static void Hit(float damage)
     {
         Destructible target = Nearest<Destructible>(d => true);
-        Console.WriteLine($"[host] hitting {Utils.GetPrefabName(target.gameObject)} at {Show(target.transform.position)} for {damage}");
+        Console.WriteLine($"[host] hitting {Utils.GetPrefabName(target.gameObject)} at {Utils.Show(target.transform.position)} for {damage}");
         target.Damage(new HitData { m_damage = damage, m_point = target.transform.position + Vector3.up });
     }
 
@@ -183,7 +181,7 @@ public sealed class Commands
     private static void Map()
     {
         if (!Minimap.instance) throw new InvalidOperationException("no map here");
-        foreach (Minimap.PinData pin in Minimap.instance.m_pins) Console.WriteLine($"[pin] {pin.m_type} \"{pin.m_name}\" at {Show(pin.m_pos)}");
+        foreach (Minimap.PinData pin in Minimap.instance.m_pins) Console.WriteLine($"[pin] {pin.m_type} \"{pin.m_name}\" at {Utils.Show(pin.m_pos)}");
     }
 
     private static void Status()
@@ -218,7 +216,7 @@ public sealed class Commands
             ? $" material {renderer.sharedMaterial.name} {renderer.sharedMaterial.color}"
             : string.Empty;
         Console.WriteLine($"[tree] {new string(' ', depth * 2)}{node.name} [{(node.gameObject.activeSelf ? "active" : "inactive")}] "
-                          + $"({components}) scale {node.localScale} rotation {Show(node.localRotation.eulerAngles)}{colour}");
+                          + $"({components}) scale {node.localScale} rotation {Utils.Show(node.localRotation.eulerAngles)}{colour}");
         foreach (Transform child in node) Tree(child, depth + 1);
     }
 

@@ -45,17 +45,13 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
@@ -73,13 +69,6 @@ namespace BepInEx.Configuration
         }
 
         public override string ToDescriptionString() => FormattableString.Invariant($"# Acceptable value range: From {MinValue} to {MaxValue}");
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     public abstract class ConfigEntryBase
@@ -116,8 +105,6 @@ namespace BepInEx.Configuration
         }
 
         protected T ClampValue<T>(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
 
         internal void WriteDescription(StringBuilder text)
         {
@@ -161,7 +148,6 @@ namespace BepInEx.Configuration
                 // The file keeps what was set, whatever the handlers then do with the entry.
                 ConfigFile.SaveChange();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
             }
         }
 
@@ -192,8 +178,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
 
         public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -275,8 +259,6 @@ namespace BepInEx.Configuration
         {
             if (SaveOnConfigSet && !m_reloading) Save();
         }
-
-        internal void OnSettingChanged(object sender, ConfigEntryBase entry) => SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
     }
 
     /// <summary>Turns setting values into the text the file holds, and back.</summary>
@@ -288,8 +270,6 @@ namespace BepInEx.Configuration
             {
                 case float f:
                     return f.ToString(NumberFormatInfo.InvariantInfo);
-                case double d:
-                    return d.ToString(NumberFormatInfo.InvariantInfo);
                 case int i:
                     return i.ToString(NumberFormatInfo.InvariantInfo);
                 case bool b:
@@ -307,7 +287,6 @@ namespace BepInEx.Configuration
         public static object ConvertToValue(string value, Type valueType)
         {
             if (valueType == typeof(float)) return float.Parse(value, NumberStyles.Float, NumberFormatInfo.InvariantInfo);
-            if (valueType == typeof(double)) return double.Parse(value, NumberStyles.Float, NumberFormatInfo.InvariantInfo);
             if (valueType == typeof(int)) return int.Parse(value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo);
             if (valueType == typeof(bool)) return bool.Parse(value);
             if (valueType == typeof(string)) return value;

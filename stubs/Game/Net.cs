@@ -93,7 +93,6 @@ public class ZPackage
 
     public void SetPos(int pos) => m_stream.Position = pos;
 
-    public int Size() => (int)m_stream.Length;
 }
 
 public interface ISocket
@@ -196,10 +195,6 @@ public class ZRpc
 
     public ISocket GetSocket() => m_socket;
 
-    public bool IsConnected() => m_socket.IsConnected();
-
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc);
-
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, (T)ReadParameter(typeof(T), pkg));
 
@@ -228,14 +223,8 @@ public class ZRpc
             switch (parameter)
             {
                 case int i: pkg.Write(i); break;
-                case uint u: pkg.Write(u); break;
-                case long l: pkg.Write(l); break;
-                case float f: pkg.Write(f); break;
-                case bool b: pkg.Write(b); break;
-                case string s: pkg.Write(s); break;
                 case ZPackage p: pkg.Write(p); break;
                 case ZDOID id: pkg.Write(id); break;
-                case Vector3 v: pkg.Write(v); break;
                 case HitData hit: hit.Serialize(pkg); break;
                 default: throw new ArgumentException($"Cannot send a {parameter?.GetType()} in an RPC");
             }
@@ -245,14 +234,8 @@ public class ZRpc
     internal static object ReadParameter(Type type, ZPackage pkg)
     {
         if (type == typeof(int)) return pkg.ReadInt();
-        if (type == typeof(uint)) return pkg.ReadUInt();
-        if (type == typeof(long)) return pkg.ReadLong();
-        if (type == typeof(float)) return pkg.ReadSingle();
-        if (type == typeof(bool)) return pkg.ReadBool();
-        if (type == typeof(string)) return pkg.ReadString();
         if (type == typeof(ZPackage)) return pkg.ReadPackage();
         if (type == typeof(ZDOID)) return pkg.ReadZDOID();
-        if (type == typeof(Vector3)) return pkg.ReadVector3();
         if (type == typeof(HitData)) return HitData.Deserialize(pkg);
         throw new ArgumentException($"Cannot read a {type} from an RPC");
     }

@@ -75,7 +75,7 @@ public static class Utils
     }
 
     /// <summary>Positions as the game's messages show them, "(20, 0, 5)".</summary>
-    internal static string Show(Vector3 v) => FormattableString.Invariant($"({v.x:0.##}, {v.y:0.##}, {v.z:0.##})");
+    public static string Show(Vector3 v) => FormattableString.Invariant($"({v.x:0.##}, {v.y:0.##}, {v.z:0.##})");
 }
 
 public class ZNetScene : MonoBehaviour

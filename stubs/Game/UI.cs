@@ -40,7 +40,6 @@ public class UITooltip : MonoBehaviour
 /// <summary>The gamepad key hint shown on a button.</summary>
 public class UIGamePad : MonoBehaviour
 {
-    public string m_zinputKey = string.Empty;
 }
 
 public class GameCamera : MonoBehaviour
@@ -236,7 +235,7 @@ public class InventoryGui : MonoBehaviour
         Button button = rect.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
         Label("Text", rect, Vector2.zero, text);
-        Panel("gamepad_hint", rect, new Vector2(30f, 30f), new Vector2(70f, 0f)).gameObject.AddComponent<UIGamePad>().m_zinputKey = "JoyButtonA";
+        Panel("gamepad_hint", rect, new Vector2(30f, 30f), new Vector2(70f, 0f)).gameObject.AddComponent<UIGamePad>();
         return button;
     }
 
@@ -317,8 +316,9 @@ public class FejdStartup : MonoBehaviour
 
         foreach (Type hud in new[] { typeof(DamageText), typeof(MessageHud), typeof(Minimap) })
         {
-            new GameObject(hud.Name).transform.SetParent(m_scene.transform, false);
-            m_scene.transform.GetChild(m_scene.transform.childCount - 1).gameObject.AddComponent(hud);
+            var holder = new GameObject(hud.Name);
+            holder.transform.SetParent(m_scene.transform, false);
+            holder.AddComponent(hud);
         }
         var inventory = new GameObject("InventoryGui", typeof(RectTransform));
         inventory.transform.SetParent(m_scene.transform, false);

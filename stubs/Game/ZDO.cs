@@ -77,7 +77,6 @@ public class ZDO
 
     public long GetOwner() => m_owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0L;
 
     public void SetOwner(long uid)
     {
@@ -87,13 +86,11 @@ public class ZDO
     }
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
-    public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
 
     public void Set(int hash, float value) => Put(m_floats, hash, value);
-    public void Set(int hash, int value) => Put(m_ints, hash, value);
     public void Set(int hash, long value) => Put(m_longs, hash, value);
     public void Set(int hash, string value) => Put(m_strings, hash, value ?? string.Empty);
     public void Set(int hash, bool value) => Put(m_ints, hash, value ? 1 : 0);

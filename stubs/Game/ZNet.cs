@@ -265,8 +265,6 @@ public class ZNet : MonoBehaviour
     /// <summary>A server is ready at once, a client once the server has answered its handshake.</summary>
     internal bool IsReady() => m_ready;
 
-    public long GetUID() => m_uid;
-
     public List<ZNetPeer> GetPeers() => m_peers;
 
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
@@ -338,8 +336,6 @@ public class ZRoutedRpc
     }
 
     public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
-
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
 
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)ZRpc.ReadParameter(typeof(T), pkg));

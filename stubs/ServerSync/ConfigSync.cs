@@ -211,16 +211,9 @@ namespace ServerSync
     internal abstract class CustomSyncedValueBase
     {
         public object? LocalBaseValue;
-        public readonly string Identifier;
-        public readonly Type Type;
-        public readonly int Priority;
-        private object? boxedValue;
 
         protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
         {
-            Identifier = identifier;
-            Type = type;
-            Priority = priority;
             localIsOwner = configSync.IsSourceOfTruth;
             configSync.SourceOfTruthChanged += truth => localIsOwner = truth;
         }
@@ -228,16 +221,6 @@ namespace ServerSync
         /// <summary>Whether this side is the source of truth, so its own value counts.</summary>
         protected bool localIsOwner;
 
-        public event Action? ValueChanged;
-
-        public object BoxedValue
-        {
-            get => boxedValue!;
-            set
-            {
-                boxedValue = value;
-                ValueChanged?.Invoke();
-            }
-        }
+        public object BoxedValue { get; set; } = null!;
     }
 }

@@ -16,14 +16,12 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float delta)
         {
             deltaTime = unscaledDeltaTime = delta;
             time += delta;
             unscaledTime += delta;
-            frameCount++;
         }
     }
 

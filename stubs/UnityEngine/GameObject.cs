@@ -11,10 +11,6 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Component> m_components = new();
         [NonSerialized] internal bool m_activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
         }
@@ -73,8 +69,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_destroyed);
 
         public bool TryGetComponent<T>(out T component)
         {

@@ -67,8 +67,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => m_instanceId;
 
-        public override string ToString() => $"{name} ({GetType().Name})";
-
         /// <summary>Marks the object for destruction at the end of the current frame.</summary>
         public static void Destroy(Object obj)
         {

@@ -46,8 +46,6 @@ namespace UnityEngine
 
         public void SetPixels(Color[] colors) => m_pixels = (Color[])colors.Clone();
 
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
-
         /// <summary>Nothing is uploaded anywhere; the pixels stay as they were set.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
@@ -61,15 +59,13 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             Create(texture, rect, pivot, pixelsPerUnit, Vector4.zero);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, Vector4 border) =>
-            new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
+            new() { texture = texture, rect = rect, border = border };
     }
 
     public sealed class Shader : Object
@@ -101,11 +97,8 @@ namespace UnityEngine
 
         public static int PropertyToID(string name)
         {
-            lock (s_propertyIds)
-            {
-                if (!s_propertyIds.TryGetValue(name, out int id)) s_propertyIds[name] = id = s_propertyIds.Count + 1;
-                return id;
-            }
+            if (!s_propertyIds.TryGetValue(name, out int id)) s_propertyIds[name] = id = s_propertyIds.Count + 1;
+            return id;
         }
     }
 
@@ -140,9 +133,6 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => m_values[nameID] = value;
 
         public void SetFloat(string propertyName, float value) => m_values[Shader.PropertyToID(propertyName)] = value;
-
-        public float GetFloat(string propertyName) =>
-            m_values.TryGetValue(Shader.PropertyToID(propertyName), out object value) ? (float)value : 0f;
     }
 
     public sealed class Mesh : Object
@@ -289,8 +279,6 @@ namespace UnityEngine
 
         public Rendering.CommandBuffer[] GetCommandBuffers(Rendering.CameraEvent evt) =>
             m_buffers.TryGetValue(evt, out List<Rendering.CommandBuffer> list) ? list.ToArray() : Array.Empty<Rendering.CommandBuffer>();
-
-        internal IEnumerable<Rendering.CameraEvent> BufferEvents => m_buffers.Keys.ToArray();
     }
 }
 
@@ -332,7 +320,7 @@ namespace UnityEngine.Rendering
     }
 
     /// <summary>Records each draw it is given; the host lists them as what the camera would draw.</summary>
-    public sealed class CommandBuffer : IDisposable
+    public sealed class CommandBuffer
     {
         public readonly struct DrawCall
         {
@@ -363,7 +351,5 @@ namespace UnityEngine.Rendering
         public void Clear() => m_draws.Clear();
 
         public void Release() => m_draws.Clear();
-
-        public void Dispose() => Release();
     }
 }

@@ -21,10 +21,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public int childCount => m_children.Count;
-
-        public Transform GetChild(int index) => m_children[index];
-
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             Vector3 position = this.position;
@@ -70,12 +66,6 @@ namespace UnityEngine
         {
             get => m_localScale;
             set => m_localScale = value;
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => m_localRotation.eulerAngles;
-            set => m_localRotation = Quaternion.Euler(value);
         }
 
         public Vector3 position

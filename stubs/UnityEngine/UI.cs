@@ -14,8 +14,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => m_listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
-
         public void Invoke()
         {
             foreach (UnityAction listener in m_listeners.ToArray()) listener();

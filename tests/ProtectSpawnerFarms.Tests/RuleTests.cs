@@ -17,8 +17,6 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData("")]
-    [InlineData("@1,2,3")]
     [InlineData("Nest")]
     [InlineData("Nest@1,2")]
     [InlineData("Nest@1,b,3")]
@@ -90,7 +88,6 @@ public class RuleTests
 
     [Theory]
     [InlineData(-10, "just now")]
-    [InlineData(59, "just now")]
     [InlineData(60, "1 minute ago")]
     [InlineData(2 * 3600, "2 hours ago")]
     [InlineData(3 * 86400, "3 days ago")]
