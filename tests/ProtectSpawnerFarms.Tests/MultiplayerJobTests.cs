@@ -80,8 +80,8 @@ public class MultiplayerJobTests
         using HostProcess bob = HostProcess.Start("--connect", $"127.0.0.1:{otherPort}", "--name", "Bob", "--config", TempDir());
         using FakePeer otherServer = serving.Result;
         bob.WaitFor("Version check, local: 2.1.1, remote: 2.0.0");
-        otherServer.Invoke("Error", 3);
         int panel = Lines(bob).FindIndex(l => l == "[connect failed] Incompatible version");
+        otherServer.Invoke("Error", 3);
         bob.WaitFor("[connect failed] Incompatible version");
         bob.WaitFor(" Needed: 2.0.0");
         listener.Stop();
@@ -177,8 +177,8 @@ public class MultiplayerJobTests
         Eventually(carl, "objects", l => Has(l, "Spawner_GreydwarfNest at (3, 0, 0) health 100000 ") && Has(l, "Rock"));
 
         int mark = carl.Mark();
-        carl.Send("hit 500", "objects");
-        carl.WaitFor("Spawner_GreydwarfNest at (3, 0, 0) health 99500 ", mark);
+        carl.Send("hit 500");
+        carl.WaitFor("[damage text] 500 at (3, 1, 0)", mark);
         Eventually(carl, "objects", l => Has(l, "Spawner_GreydwarfNest at (3, 0, 0) health 100000 "));
         carl.Send("hit 100000");
         server.WaitFor("Refused to destroy 1 protected spawner(s), from player");
