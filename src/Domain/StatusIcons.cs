@@ -274,7 +274,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain
                 lit *= 0.78f + 0.22f * Mathf.Clamp01(depth / 1.2f);
                 // Shifts each brick's brightness by -10%, 0 or +10%, following a fixed pattern
                 // from its row and column.
-                lit *= 1f + 0.1f * (((course * 7) + Mathf.FloorToInt((x - 40f + offset) / 5f) * 3) % 3 - 1);
+                lit *= 1f + 0.1f * (((course * 7) + Mathf.FloorToInt((x - 40f + offset) / 5f) * 2 + 3) % 3 - 1);
                 return new Color(0.62f * lit, 0.61f * lit, 0.6f * lit, 1f);
             });
 
