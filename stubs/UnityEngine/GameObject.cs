@@ -130,13 +130,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool m_enabled = true;
-
-        public bool enabled
-        {
-            get => m_enabled;
-            set => m_enabled = value;
-        }
+        public bool enabled { get; set; } = true;
     }
 
     /// <summary>Unity calls Awake, Start, Update and OnDestroy by name; Engine does the same.</summary>

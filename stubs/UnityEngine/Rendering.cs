@@ -155,7 +155,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private bool m_enabled = true;
-        private Material m_sharedMaterial;
 
         public bool enabled
         {
@@ -165,11 +164,7 @@ namespace UnityEngine
 
         public bool isVisible => m_enabled && gameObject.activeInHierarchy;
 
-        public Material sharedMaterial
-        {
-            get => m_sharedMaterial;
-            set => m_sharedMaterial = value;
-        }
+        public Material sharedMaterial { get; set; }
 
         protected virtual Mesh RenderedMesh => TryGetComponent(out MeshFilter filter) ? filter.sharedMesh : null;
 
@@ -216,24 +211,12 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        private Color m_color = Color.white;
-
-        public Color color
-        {
-            get => m_color;
-            set => m_color = value;
-        }
+        public Color color { get; set; } = Color.white;
     }
 
     public abstract class Collider : Component
     {
-        private bool m_isTrigger;
-
-        public bool isTrigger
-        {
-            get => m_isTrigger;
-            set => m_isTrigger = value;
-        }
+        public bool isTrigger { get; set; }
 
         public abstract Bounds bounds { get; }
     }

@@ -43,9 +43,6 @@ namespace TMPro
 
         private string m_text = string.Empty;
         private float m_fontSize = 24f;
-        private float m_fontSizeMin = 18f;
-        private float m_fontSizeMax = 72f;
-        private bool m_enableAutoSizing;
         [NonSerialized] private TMP_TextInfo m_textInfo;
         [NonSerialized] private string m_parsed;
 
@@ -69,9 +66,9 @@ namespace TMPro
             }
         }
 
-        public float fontSizeMin { get => m_fontSizeMin; set => m_fontSizeMin = value; }
-        public float fontSizeMax { get => m_fontSizeMax; set => m_fontSizeMax = value; }
-        public bool enableAutoSizing { get => m_enableAutoSizing; set => m_enableAutoSizing = value; }
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
 
         public TMP_TextInfo textInfo
         {

@@ -25,27 +25,11 @@ namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
     {
-        private Color m_color = Color.white;
-        private Material m_material;
-        private bool m_raycastTarget = true;
+        public Color color { get; set; } = Color.white;
 
-        public Color color
-        {
-            get => m_color;
-            set => m_color = value;
-        }
+        public Material material { get; set; }
 
-        public Material material
-        {
-            get => m_material;
-            set => m_material = value;
-        }
-
-        public bool raycastTarget
-        {
-            get => m_raycastTarget;
-            set => m_raycastTarget = value;
-        }
+        public bool raycastTarget { get; set; } = true;
     }
 
     public class MaskableGraphic : Graphic
@@ -62,45 +46,18 @@ namespace UnityEngine.UI
             Filled
         }
 
-        private Sprite m_sprite;
-        private Type m_type;
-        private bool m_preserveAspect;
+        public Sprite sprite { get; set; }
 
-        public Sprite sprite
-        {
-            get => m_sprite;
-            set => m_sprite = value;
-        }
+        public Type type { get; set; }
 
-        public Type type
-        {
-            get => m_type;
-            set => m_type = value;
-        }
-
-        public bool preserveAspect
-        {
-            get => m_preserveAspect;
-            set => m_preserveAspect = value;
-        }
+        public bool preserveAspect { get; set; }
     }
 
     public class Selectable : MonoBehaviour
     {
-        private Graphic m_targetGraphic;
-        private bool m_interactable = true;
+        public Graphic targetGraphic { get; set; }
 
-        public Graphic targetGraphic
-        {
-            get => m_targetGraphic;
-            set => m_targetGraphic = value;
-        }
-
-        public bool interactable
-        {
-            get => m_interactable;
-            set => m_interactable = value;
-        }
+        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable
@@ -110,12 +67,6 @@ namespace UnityEngine.UI
         {
         }
 
-        private ButtonClickedEvent m_onClick = new();
-
-        public ButtonClickedEvent onClick
-        {
-            get => m_onClick;
-            set => m_onClick = value;
-        }
+        public ButtonClickedEvent onClick { get; set; } = new();
     }
 }
