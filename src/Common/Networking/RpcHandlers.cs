@@ -3,6 +3,7 @@ using System.Linq;
 using HarmonyLib;
 using LanleRel.ProtectSpawnerFarms.Common;
 using LanleRel.ProtectSpawnerFarms.Common.Networking;
+using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Common.Networking
 {
@@ -23,14 +24,13 @@ namespace LanleRel.ProtectSpawnerFarms.Common.Networking
                 RpcHandlers.BeginServerVersionCheck();
             }
             Plugin.ModLogger.LogDebug("Registering version RPC handler");
-            peer.m_rpc.Register<ZPackage>("ProtectSpawnerFarms_VersionCheck", RpcHandlers.RPC_VersionCheck);
+            peer.m_rpc.Register<ZPackage>(Constants.Plugin.VersionCheckRpc, RpcHandlers.RPC_VersionCheck);
 
             Plugin.ModLogger.LogInfo("Invoking version check");
             ZPackage pkg = new ZPackage();
-            // Must stay equal to the strings in RPC_VersionCheck; the comparison is exact string
-            // equality.
-            pkg.Write("2.1.1");
-            peer.m_rpc.Invoke("ProtectSpawnerFarms_VersionCheck", pkg);
+            // RPC_VersionCheck compares it by exact string equality.
+            pkg.Write(Constants.Plugin.ModVersion);
+            peer.m_rpc.Invoke(Constants.Plugin.VersionCheckRpc, pkg);
         }
     }
 
@@ -91,7 +91,7 @@ namespace LanleRel.ProtectSpawnerFarms.Common.Networking
             }
 
             Plugin.ModLogger.LogInfo("Version check, local: 2.1.1, remote: " + version);
-            if (version != "2.1.1")
+            if (version != Constants.Plugin.ModVersion)
             {
                 // On a client a mismatch only records text for the connect-failed screen. The
                 // server answers with the Error RPC.

@@ -25,11 +25,11 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
 
         internal static void Register(ZRoutedRpc rpc)
         {
-            rpc.Register<ZPackage>("ProtectSpawnerFarms_RequestList", RPC_RequestList);
-            rpc.Register<ZPackage>("ProtectSpawnerFarms_SetProtected", RPC_SetProtected);
-            rpc.Register<ZPackage>("ProtectSpawnerFarms_Touch", RPC_Touch);
-            rpc.Register<ZPackage>("ProtectSpawnerFarms_ProtectedList", RPC_ProtectedList);
-            rpc.Register<ZPackage>("ProtectSpawnerFarms_Refused", RPC_Refused);
+            rpc.Register<ZPackage>(Constants.Rpcs.RequestList, RPC_RequestList);
+            rpc.Register<ZPackage>(Constants.Rpcs.SetProtected, RPC_SetProtected);
+            rpc.Register<ZPackage>(Constants.Rpcs.Touch, RPC_Touch);
+            rpc.Register<ZPackage>(Constants.Rpcs.ProtectedList, RPC_ProtectedList);
+            rpc.Register<ZPackage>(Constants.Rpcs.Refused, RPC_Refused);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
                             // The deadline is set before sending so that an unanswered request is
                             // repeated every 10 seconds, not every frame.
                             _nextListRequest = now + ListRequestRetry;
-                            ZRoutedRpc.instance.InvokeRoutedRPC("ProtectSpawnerFarms_RequestList", new ZPackage());
+                            ZRoutedRpc.instance.InvokeRoutedRPC(Constants.Rpcs.RequestList, new ZPackage());
                         }
                         break;
                     case ShareMode.Host:
@@ -101,7 +101,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
                 var package = new ZPackage();
                 package.Write(zdo.m_uid);
                 package.Write(protect);
-                ZRoutedRpc.instance.InvokeRoutedRPC("ProtectSpawnerFarms_SetProtected", package);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Constants.Rpcs.SetProtected, package);
                 return true;
             }
 
@@ -139,7 +139,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
                 var package = new ZPackage();
                 package.Write(zdo.m_uid);
                 package.Write((int) kind);
-                ZRoutedRpc.instance.InvokeRoutedRPC("ProtectSpawnerFarms_Touch", package);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Constants.Rpcs.Touch, package);
                 return;
             }
 
@@ -194,7 +194,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
             foreach (var peer in ZNet.instance.GetPeers())
             {
                 if (peer.m_uid != 0 && RpcHandlers.ValidatedPeers.Contains(peer.m_rpc))
-                    ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "ProtectSpawnerFarms_ProtectedList", package);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, Constants.Rpcs.ProtectedList, package);
             }
         }
 
@@ -202,7 +202,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
         {
             // Requests from peers that have not passed the version check get no answer.
             if (!IsServer() || !IsValidatedPeer(sender, out _)) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ProtectSpawnerFarms_ProtectedList",
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, Constants.Rpcs.ProtectedList,
                 ServerPackage(ServerMessage.FullList, ProtectedSpawners.All.ToList()));
         }
 
@@ -233,7 +233,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
                 var refusal = new ZPackage();
                 refusal.Write((int) verdict);
                 refusal.Write(protector);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ProtectSpawnerFarms_Refused", refusal);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Constants.Rpcs.Refused, refusal);
                 return;
             }
 
