@@ -6,6 +6,7 @@ using System.Text;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Domain;
 
@@ -19,7 +20,7 @@ internal static class Compendium
     /// UpdateButtons compares the dialog's topic text with this string to decide whether buttons
     /// belong on screen.
     /// </summary>
-    internal static string Topic => "Protected spawners";
+    internal static string Topic => Constants.Messages.CompendiumTopic;
 
     /// <summary>
     /// Link ids are this prefix plus an index into Targets. The same index picks the button in
@@ -80,32 +81,31 @@ internal static class Compendium
 
         if (protectedSpawners.Count == 0)
         {
-            text.Append("No protected spawners found yet. Open your inventory next to a spawner and click the shield.");
+            text.Append(Constants.Messages.CompendiumEmpty);
             return text.ToString();
         }
 
-        text.Append($"{protectedSpawners.Count} protected, nearest first.").Append("\n\n");
+        text.Append(string.Format(Constants.Messages.CompendiumCount, protectedSpawners.Count)).Append("\n\n");
         foreach (var (record, key, place) in protectedSpawners)
         {
             var name = SpawnerRegistry.NameOf(key);
             text.Append("<color=orange>").Append(name).Append("</color>");
             if (player.HasValue)
-                text.Append("  -  ")
-                    .Append(Colored(PlaceColor, Vector3.Distance(player.Value, place).ToString("0") + " m"))
-                    .Append(" away");
+                text.Append(string.Format(Constants.Messages.CompendiumDistance,
+                    Colored(PlaceColor, Vector3.Distance(player.Value, place).ToString("0") + " m")));
             text.Append('\n');
-            text.Append($"Protected by {Who(record.ProtectedBy)} {When(record.ProtectedAt)}").Append('\n');
+            text.Append(string.Format(Constants.Messages.CompendiumProtectedBy, Who(record.ProtectedBy), When(record.ProtectedAt))).Append('\n');
             text.Append(record.LastGuarded > 0
-                ? $"Last guarded {When(record.LastGuarded)} by {Who(record.GuardedBy)}"
-                : "Not guarded yet").Append('\n');
+                ? string.Format(Constants.Messages.CompendiumLastGuarded, When(record.LastGuarded), Who(record.GuardedBy))
+                : Constants.Messages.CompendiumNeverGuarded).Append('\n');
             text.Append(record.LastBlocked > 0
-                ? $"Last blocked a hit {When(record.LastBlocked)}"
-                : "No hits blocked yet").Append('\n');
+                ? string.Format(Constants.Messages.CompendiumLastBlocked, When(record.LastBlocked))
+                : Constants.Messages.CompendiumNeverBlocked).Append('\n');
 
             // One invisible link per row, holding the button's label, so the button can be
             // laid over the spot the text keeps for it. The label names the rounded
             // coordinates, so the button always names the spot it opens.
-            var label = string.Format(CultureInfo.InvariantCulture, "Show on map ({0:0}, {1:0})", place.x, place.z);
+            var label = string.Format(CultureInfo.InvariantCulture, Constants.Messages.CompendiumShowOnMap, place.x, place.z);
             // The id is read before the Add below, so it equals the index of this row's target.
             text.Append("<size=120%><link=\"").Append(LinkPrefix).Append(Targets.Count)
                 .Append("\"><alpha=#00>   ").Append(label)
@@ -124,29 +124,29 @@ internal static class Compendium
         switch (ProtectedSpawners.Mode)
         {
             case ShareMode.Server:
-                return "Saved on the spawners themselves. The server lists every protected spawner in the world for everyone with the mod.";
+                return Constants.Messages.CompendiumSharedByServer;
             case ShareMode.Players:
-                return "Saved on the spawners themselves. The server doesn't have the mod, so this lists the protected spawners you have been near on this server.";
+                return Constants.Messages.CompendiumSeenNearby;
             case ShareMode.Host:
                 // The join hint only shows when others can actually be connected: a dedicated
                 // server, existing peers, or an open server.
                 return ZNet.instance && (ZNet.instance.IsDedicated() || ZNet.instance.GetPeers().Count > 0 || ZNet.m_openServer)
-                    ? "Saved on the spawners in this world. Players who join with the mod see this list too."
-                    : "Saved on the spawners in this world.";
+                    ? Constants.Messages.CompendiumHosted
+                    : Constants.Messages.CompendiumLocal;
             default:
-                return "Saved on the spawners in this world.";
+                return Constants.Messages.CompendiumLocal;
         }
     }
 
     private static string Who(string name)
     {
-        return string.IsNullOrEmpty(name) ? Colored(FadedColor, "someone") : Colored(NameColor, name);
+        return string.IsNullOrEmpty(name) ? Colored(FadedColor, Constants.Messages.CompendiumUnknownPlayer) : Colored(NameColor, name);
     }
 
     private static string When(long ticks)
     {
         // Ticks of zero or less count as unknown.
-        return ticks > 0 ? Colored(DateColor, TimeAgo.Format(ticks, DateTime.UtcNow.Ticks)) : Colored(FadedColor, "at an unknown time");
+        return ticks > 0 ? Colored(DateColor, TimeAgo.Format(ticks, DateTime.UtcNow.Ticks)) : Colored(FadedColor, Constants.Messages.CompendiumUnknownTime);
     }
 
     private static string Colored(string color, string text)

@@ -1,4 +1,5 @@
 using UnityEngine;
+using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Domain;
 
@@ -12,8 +13,8 @@ internal static class HighlightingStatus
         if (!player)
             return;
         var seman = player.GetSEMan();
-        var effect = ProtectingStatus.Effect(ref _effect, "SE_ProtectSpawnerFarms_Highlighting", "Highlighting spawner",
-            "The nearest spawner is painted in a pulsing color you can see through walls.",
+        var effect = ProtectingStatus.Effect(ref _effect, "SE_ProtectSpawnerFarms_Highlighting", Constants.Messages.HighlightStatusName,
+            Constants.Messages.HighlightStatusTooltip,
             StatusIcons.Highlighting);
         // The effect is added or removed only when the wanted state differs, so calling this every
         // frame changes nothing in between.

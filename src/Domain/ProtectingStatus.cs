@@ -1,5 +1,6 @@
 using UnityEngine;
 using LanleRel.ProtectSpawnerFarms.Common;
+using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Domain;
 
@@ -26,11 +27,11 @@ internal static class ProtectingStatus
         var manager = player.GetSEMan();
         // Each effect is created once and reused through its field.
         var wanted = serverProtects
-            ? Effect(ref _serverProtected, "SE_ProtectSpawnerFarms_ServerProtected", "Protected spawner nearby",
-                "The server keeps this spawner safe from all damage.",
+            ? Effect(ref _serverProtected, "SE_ProtectSpawnerFarms_ServerProtected", Constants.Messages.ServerStatusName,
+                Constants.Messages.ServerStatusTooltip,
                 StatusIcons.ServerProtected)
-            : Effect(ref _protecting, "SE_ProtectSpawnerFarms_Protecting", "Protecting spawner",
-                "A protected spawner is near. Damage to it is blocked while you stay close.",
+            : Effect(ref _protecting, "SE_ProtectSpawnerFarms_Protecting", Constants.Messages.StatusName,
+                Constants.Messages.StatusTooltip,
                 StatusIcons.Protecting);
 
         // Dropping the other mode's effect keeps the two from showing together after the mode

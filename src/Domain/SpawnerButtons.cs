@@ -75,13 +75,13 @@ internal static class SpawnerButtons
 
         bool protectedSpawner = SpawnerData.IsProtected(_closest.View.GetZDO());
         SetState(_protect, protectedSpawner, ButtonIcons.Shield,
-            protectedSpawner ? "Unprotect spawner" : "Protect spawner",
-            $"{_closest.Name}, {distance} m away");
+            protectedSpawner ? Constants.Messages.UnprotectTooltipTopic : Constants.Messages.ProtectTooltipTopic,
+            string.Format(protectedSpawner ? Constants.Messages.UnprotectTooltip : Constants.Messages.ProtectTooltip, _closest.Name, distance));
 
         bool highlighting = SpawnerHighlight.IsEnabled;
         SetState(_highlight, highlighting, ButtonIcons.Eye,
-            highlighting ? "Stop highlighting" : "Highlight nearest spawner",
-            $"{_closest.Name}, {distance} m away");
+            highlighting ? Constants.Messages.StopHighlightTooltipTopic : Constants.Messages.HighlightTooltipTopic,
+            string.Format(highlighting ? Constants.Messages.StopHighlightTooltip : Constants.Messages.HighlightTooltip, _closest.Name, distance));
     }
 
     private static void SetState(SpawnerButton button, bool on, Func<Sprite> icon, string topic, string text)

@@ -51,7 +51,7 @@ internal static class SpawnerHighlight
         else Update();
 
         // Reads _enabled after Update, which may already have turned it off.
-        PlayerMessages.Center(_enabled ? "Highlighting the nearest spawner" : "Stopped highlighting spawners");
+        PlayerMessages.Center(_enabled ? Constants.Messages.HighlightOn : Constants.Messages.HighlightOff);
     }
 
     // Follows the closest spawner within reach; stops when there is none.
@@ -69,7 +69,7 @@ internal static class SpawnerHighlight
             // Nothing in reach anymore (or no player at all): stop instead of
             // highlighting nothing.
             Stop();
-            PlayerMessages.Center("Stopped highlighting spawners");
+            PlayerMessages.Center(Constants.Messages.HighlightOff);
             return;
         }
 

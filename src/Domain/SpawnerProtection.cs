@@ -116,7 +116,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain
             }
 
             PlayerMessages.Center(string.Format(
-                makeProtected ? "{0} is now protected" : "{0} is no longer protected",
+                makeProtected ? Constants.Messages.Protected : Constants.Messages.Unprotected,
                 spawner.Name));
         }
 

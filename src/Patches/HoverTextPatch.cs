@@ -32,7 +32,7 @@ internal static class HoverTextPatch
 
             string by = SpawnerData.ProtectedBy(spawner.View.GetZDO());
             // An empty or null protector name falls back to a plain "Protected".
-            string suffix = string.IsNullOrEmpty(by) ? Constants.Messages.HoverProtected : $"Protected by {by}";
+            string suffix = string.IsNullOrEmpty(by) ? Constants.Messages.HoverProtected : string.Format(Constants.Messages.HoverProtectedBy, by);
             // Appended on a new line after the game's own text, tinted with Color.
             __result += $"\n<color={Color}>{suffix}</color>";
         }

@@ -164,8 +164,8 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
             // An empty protector name is shown as "someone". Every verdict other than
             // ProtectorOnly shows the admins-only text.
             PlayerMessages.Warning(verdict == ProtectionPermissions.Verdict.ProtectorOnly
-                ? $"Only {(string.IsNullOrEmpty(protector) ? "someone" : protector)} or an admin can remove this protection"
-                : "Only server admins can change spawner protection");
+                ? string.Format(Constants.Messages.RefusedProtectorOnly, string.IsNullOrEmpty(protector) ? "someone" : protector)
+                : Constants.Messages.RefusedAdminsOnly);
         }
 
         /// <summary>
