@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Domain;
 
@@ -26,7 +27,7 @@ internal static class CompendiumCache
         // The uid keeps worlds with the same name apart.
         var name = $"{world.m_name}_{world.m_uid}";
         var file = SafeFileName(name) + ".txt";
-        return Path.Combine(Paths.ConfigPath, "LanleRel.ProtectSpawnerFarms", FolderName, file);
+        return Path.Combine(Paths.ConfigPath, Constants.Plugin.ModGUID, FolderName, file);
     }
 
     internal static List<SpawnerRecord> Load(string file)

@@ -177,7 +177,7 @@ internal static class ServerGuard
         if (target > 0f && health < target)
             zdo.Set(ZDOVars.s_health, target);
         // Bumped even when health was already at target, so the ZDO counts as changed either way.
-        zdo.DataRevision += 100u;
+        zdo.DataRevision += SpawnerData.ServerRevisionLead;
     }
 
     private static float TargetHealth(ZDO zdo)

@@ -1,3 +1,5 @@
+using LanleRel.ProtectSpawnerFarms.Settings;
+
 namespace LanleRel.ProtectSpawnerFarms.Domain;
 
 // The spawner's ZDO state: protection and the timing the guard reads. Reads
@@ -17,7 +19,7 @@ internal static class SpawnerData
     private static readonly int LastBlockedKey = Hash("LastBlocked");
 
     private static int Hash(string name)
-        => StringExtensionMethods.GetStableHashCode("LanleRel.ProtectSpawnerFarms." + name);
+        => StringExtensionMethods.GetStableHashCode(Constants.Plugin.ModGUID + "." + name);
 
     internal static bool IsProtected(ZDO zdo)
         => zdo != null && zdo.GetBool(ProtectedKey);
