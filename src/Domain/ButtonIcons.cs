@@ -72,11 +72,11 @@ internal static class ButtonIcons
             var across = Mathf.Abs((x - left) - (index + 0.5f) * board) / (board / 2f);
             var tint = index % 2 == 0 ? 1f : 0.88f;
             // Brightness falls from 1 at cy - 24*s to 0.62 at 48*s below that.
-            var lean = Mathf.Lerp(1f, 0.62f, Mathf.Clamp01((y - top) / (48f * s))) * tint;
-            lean *= Mathf.Lerp(1f, 0.6f, Mathf.Pow(across, 6f));
+            var shade = Mathf.Lerp(1f, 0.62f, Mathf.Clamp01((y - top) / (48f * s))) * tint;
+            shade *= Mathf.Lerp(1f, 0.6f, Mathf.Pow(across, 6f));
             // The wood darkens to 0.8 within 3*s of the rim.
-            lean *= 0.8f + 0.2f * Mathf.Clamp01(-d / (3f * s));
-            return new Color(0.62f * lean, 0.38f * lean, 0.2f * lean, Mathf.Clamp01(0.5f - d));
+            shade *= 0.8f + 0.2f * Mathf.Clamp01(-d / (3f * s));
+            return new Color(0.62f * shade, 0.38f * shade, 0.2f * shade, Mathf.Clamp01(0.5f - d));
         });
 
         // rim band, lit from the top so it reads as metal
@@ -160,7 +160,7 @@ internal static class ButtonIcons
     {
         var s = scale;
         // The outline never gets thinner than 1.2 pixels.
-        var farLid = Mathf.Max(2f * s, 1.2f); // thinnest outline worth drawing
+        var outline = Mathf.Max(2f * s, 1.2f); // thinnest outline worth drawing
         float Lids(float x, float y)
         {
             // The Max of two distances gives their overlap. Circles of radius 30*s centred 18*s
@@ -173,7 +173,7 @@ internal static class ButtonIcons
 
         float Eyelid(float x, float y)
         {
-            return Lids(x, y) - farLid;
+            return Lids(x, y) - outline;
         }
 
         IconPaint.Shadow(canvas, Eyelid, 0.6f);
@@ -181,9 +181,9 @@ internal static class ButtonIcons
         // eyelid outline
         canvas.Paint((x, y) =>
         {
-            // This is the eye grown by farLid. The sclera painted next covers all of it except a
-            // farLid-wide band.
-            var d = Lids(x, y) - farLid;
+            // This is the eye grown by the outline. The sclera painted next covers all of it except
+            // an outline-wide band.
+            var d = Lids(x, y) - outline;
             return new Color(0.24f, 0.14f, 0.08f, Mathf.Clamp01(0.5f - d));
         });
 

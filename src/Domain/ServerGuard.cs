@@ -105,10 +105,10 @@ internal static class ServerGuard
             foreach (var id in Destroyed)
                 rebuilt.Write(id);
 
-            var package2 = new ZPackage();
-            package2.Write(rebuilt);
-            package2.SetPos(0);
-            data.m_parameters = package2;
+            var parameters = new ZPackage();
+            parameters.Write(rebuilt);
+            parameters.SetPos(0);
+            data.m_parameters = parameters;
             return true;
         }
         catch (Exception exception)

@@ -197,9 +197,9 @@ namespace LanleRel.ProtectSpawnerFarms.Domain
                 float lip = Mathf.Clamp01(0.5f - (Mathf.Abs(mouth) - 0.8f)) * 0.8f;
                 // A dark hole, a red glow strongest near (26, 47), and a lip drawn round the
                 // opening.
-                Color hold = new Color(0.07f, 0.03f, 0.02f, Mathf.Clamp01(0.5f - mouth));
+                Color hole = new Color(0.07f, 0.03f, 0.02f, Mathf.Clamp01(0.5f - mouth));
                 float heat = Mathf.Pow(Mathf.Clamp01(1f - IconPaint.Circle(x, y, NestX, 47f, 0f) / 7f), 2f);
-                return IconCanvas.Over(IconCanvas.Over(hold, new Color(1f, 0.25f, 0.08f, heat * 0.7f * Mathf.Clamp01(0.5f - mouth))), new Color(0.16f, 0.09f, 0.05f, lip));
+                return IconCanvas.Over(IconCanvas.Over(hole, new Color(1f, 0.25f, 0.08f, heat * 0.7f * Mathf.Clamp01(0.5f - mouth))), new Color(0.16f, 0.09f, 0.05f, lip));
             });
             // Two small glowing eyes, 3.4 px apart, inside the mouth.
             foreach (float side in new[] { -1.7f, 1.7f })

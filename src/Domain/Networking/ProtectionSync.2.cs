@@ -88,7 +88,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
         return false;
       }
 
-      Shared(ProtectionStore.SetLocal(key, isProtected, name!, id!));
+      Share(ProtectionStore.SetLocal(key, isProtected, name!, id!));
       return true;
     }
 
@@ -122,10 +122,10 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
         return;
       }
 
-      Shared(ProtectionStore.TouchLocal(key, kind, ProtectionStore.LocalPlayerName!));
+      Share(ProtectionStore.TouchLocal(key, kind, ProtectionStore.LocalPlayerName!));
     }
 
-    private static void Shared(SpawnerRecord? changed)
+    private static void Share(SpawnerRecord? changed)
     {
       if (changed == null || ZRoutedRpc.instance == null) return;
 
@@ -173,7 +173,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
       if (changed == null) return;
 
       Plugin.ModLogger.LogInfo($"{peer.m_playerName} {(isProtected ? "protected" : "unprotected")} {key}.");
-      Shared(changed);
+      Share(changed);
     }
 
     private static void RPC_Touch(long sender, ZPackage package)
@@ -182,7 +182,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
 
       string key = package.ReadString();
       TouchKind kind = (TouchKind)package.ReadInt();
-      Shared(ProtectionStore.TouchLocal(key, kind, peer.m_playerName));
+      Share(ProtectionStore.TouchLocal(key, kind, peer.m_playerName));
     }
 
     // ---- Client side ---------------------------------------------------------

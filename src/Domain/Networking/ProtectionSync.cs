@@ -68,9 +68,9 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
                         if (now >= _nextRefresh)
                         {
                             _nextRefresh = now + RefreshInterval;
-                            // In Players mode Shared drops these changes, so only the host pushes
+                            // In Players mode Share drops these changes, so only the host pushes
                             // refreshed records.
-                            Shared(ProtectedSpawners.Refresh());
+                            Share(ProtectedSpawners.Refresh());
                         }
                         break;
                 }
@@ -124,7 +124,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
                 spawner.ClaimedAt = Time.time;
             }
             SpawnerData.SetProtected(zdo, protect, ProtectedSpawners.LocalPlayerName, requesterId, ProtectedSpawners.Now);
-            Shared(ProtectedSpawners.Note(zdo, spawner.Key));
+            Share(ProtectedSpawners.Note(zdo, spawner.Key));
             return true;
         }
 
@@ -144,7 +144,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
             }
 
             if (SpawnerData.CanWrite(zdo) && SpawnerData.Touch(zdo, kind, ProtectedSpawners.LocalPlayerName, ProtectedSpawners.Now))
-                Shared(ProtectedSpawners.Note(zdo, spawner.Key));
+                Share(ProtectedSpawners.Note(zdo, spawner.Key));
         }
 
         /// <summary>
@@ -178,13 +178,13 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
             Update
         }
 
-        private static void Shared(SpawnerRecord change)
+        private static void Share(SpawnerRecord change)
         {
-            if (change != null) Shared(new List<SpawnerRecord> { change });
+            if (change != null) Share(new List<SpawnerRecord> { change });
         }
 
         /// <summary>Pushes a protection change to the validated peers.</summary>
-        private static void Shared(List<SpawnerRecord> changes)
+        private static void Share(List<SpawnerRecord> changes)
         {
             // Peers with uid 0 and peers that have not passed the version check are skipped, so
             // they never receive updates.
@@ -244,7 +244,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
             if (protect) SpawnerProtection.RaiseHealth(zdo);
             else SpawnerProtection.RestoreHealth(zdo);
             Plugin.ModLogger.LogInfo($"{peer.m_playerName} {(protect ? "protected" : "unprotected")} {key}.");
-            Shared(ProtectedSpawners.Note(zdo, key));
+            Share(ProtectedSpawners.Note(zdo, key));
         }
 
         private static void RPC_Touch(long sender, ZPackage package)
@@ -256,7 +256,7 @@ namespace LanleRel.ProtectSpawnerFarms.Domain.Networking
             if (!(zdo != null && SpawnerRegistry.KeyOf(zdo) is { } key)) return;
 
             if (SpawnerData.Touch(zdo, kind, peer.m_playerName, ProtectedSpawners.Now))
-                Shared(ProtectedSpawners.Note(zdo, key));
+                Share(ProtectedSpawners.Note(zdo, key));
         }
 
         /// <summary>The requester's id: the protector's id when it is the player id of the peer's
