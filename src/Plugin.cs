@@ -59,8 +59,7 @@ namespace LanleRel.ProtectSpawnerFarms
             // entries as soon as they run.
             PluginConfig.Build(Config, ServerConfigSync);
 
-            Assembly patches = Assembly.GetExecutingAssembly();
-            _harmony.PatchAll(patches);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             // Records the file as it is at startup so the first poll doesn't reload settings that
             // were just read.

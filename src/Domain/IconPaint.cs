@@ -68,7 +68,7 @@ internal static class IconPaint
 
     internal static float Circle(float x, float y, float cx, float cy, float r)
     {
-        return (Mathf.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy))) - r;
+        return Mathf.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy)) - r;
     }
 
     internal static float Ellipse(float x, float y, float cx, float cy, float rx, float ry)
@@ -76,7 +76,7 @@ internal static class IconPaint
         var nx = (x - cx) / rx;
         var ny = (y - cy) / ry;
         // Approximate distance, scaled by the smaller radius. It is exact only when rx equals ry.
-        return ((Mathf.Sqrt(nx * nx + ny * ny)) - 1f) * Mathf.Min(rx, ry);
+        return (Mathf.Sqrt(nx * nx + ny * ny) - 1f) * Mathf.Min(rx, ry);
     }
 
     internal static float Box(float x, float y, float left, float top, float right, float bottom)

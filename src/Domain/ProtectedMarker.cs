@@ -113,7 +113,7 @@ internal static class ProtectedMarker
         if (!prefab)
         {
             _bubbleMissing = true;
-            Plugin.ModLogger.LogWarning($"Staff of Protection bubble not found, protected spawners get no bubble.");
+            Plugin.ModLogger.LogWarning("Staff of Protection bubble not found, protected spawners get no bubble.");
             return null;
         }
 

@@ -39,7 +39,7 @@ internal static class ConfigOptions
         ConfigDescription labelled = new ConfigDescription(
             description.Description + (synchronizedSetting ? " [Synced with Server]" : " [Not Synced with Server]"),
             description.AcceptableValues,
-            ((description.Tags ?? Array.Empty<object>()).Append(attributes)).ToArray());
+            (description.Tags ?? Array.Empty<object>()).Append(attributes).ToArray());
 
         // Initialize must run first; binding before it throws InvalidOperationException. The entry
         // is bound to the file first, then registered with ServerSync and marked synced or local.
