@@ -1,8 +1,4 @@
-using System.Reflection.Emit;
-using HarmonyLib;
-using JetBrains.Annotations;
 using LanleRel.ProtectSpawnerFarms.Settings;
-using UnityEngine;
 
 namespace LanleRel.ProtectSpawnerFarms.Common
 {

@@ -1,4 +1,3 @@
-using UnityEngine;
 using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Domain;

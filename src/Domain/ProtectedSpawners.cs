@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using UnityEngine;
 using LanleRel.ProtectSpawnerFarms.Common.Networking;
 
 namespace LanleRel.ProtectSpawnerFarms.Domain;

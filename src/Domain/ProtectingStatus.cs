@@ -1,5 +1,4 @@
 using UnityEngine;
-using LanleRel.ProtectSpawnerFarms.Common;
 using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Domain;

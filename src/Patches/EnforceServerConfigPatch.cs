@@ -1,7 +1,6 @@
 using HarmonyLib;
 using LanleRel.ProtectSpawnerFarms.Settings;
 using ServerSync;
-using UnityEngine;
 
 namespace LanleRel.ProtectSpawnerFarms.Patches;
 

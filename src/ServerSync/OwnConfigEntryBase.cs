@@ -1,9 +1,5 @@
 using BepInEx.Configuration;
-using HarmonyLib;
-using System.Runtime.CompilerServices;
 using JetBrains.Annotations;
-using LanleRel.ProtectSpawnerFarms.Common;
-using UnityEngine;
 
 namespace ServerSync
 {

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using System.Linq;
 using HarmonyLib;
-using LanleRel.ProtectSpawnerFarms.Common;
-using LanleRel.ProtectSpawnerFarms.Common.Networking;
 using LanleRel.ProtectSpawnerFarms.Settings;
 
 namespace LanleRel.ProtectSpawnerFarms.Common.Networking

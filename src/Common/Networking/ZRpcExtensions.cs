@@ -1,5 +1,3 @@
-using HarmonyLib;
-using UnityEngine;
 
 namespace LanleRel.ProtectSpawnerFarms.Common.Networking
 {

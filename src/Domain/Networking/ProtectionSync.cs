@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using LanleRel.ProtectSpawnerFarms.Common;
 using LanleRel.ProtectSpawnerFarms.Common.Networking;
 using LanleRel.ProtectSpawnerFarms.Settings;
