@@ -143,26 +143,14 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        private Mesh m_sharedMesh;
-
-        public Mesh sharedMesh
-        {
-            get => m_sharedMesh;
-            set => m_sharedMesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
     {
-        private bool m_enabled = true;
+        public bool enabled { get; set; } = true;
 
-        public bool enabled
-        {
-            get => m_enabled;
-            set => m_enabled = value;
-        }
-
-        public bool isVisible => m_enabled && gameObject.activeInHierarchy;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial { get; set; }
 
@@ -198,15 +186,9 @@ namespace UnityEngine
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
-        private Mesh m_sharedMesh;
+        public Mesh sharedMesh { get; set; }
 
-        public Mesh sharedMesh
-        {
-            get => m_sharedMesh;
-            set => m_sharedMesh = value;
-        }
-
-        protected override Mesh RenderedMesh => m_sharedMesh;
+        protected override Mesh RenderedMesh => sharedMesh;
     }
 
     public sealed class Light : Behaviour
@@ -223,22 +205,10 @@ namespace UnityEngine
 
     public sealed class BoxCollider : Collider
     {
-        private Vector3 m_center;
-        private Vector3 m_size = Vector3.one;
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
 
-        public Vector3 center
-        {
-            get => m_center;
-            set => m_center = value;
-        }
-
-        public Vector3 size
-        {
-            get => m_size;
-            set => m_size = value;
-        }
-
-        public override Bounds bounds => Renderer.WorldBounds(transform, new Bounds(m_center, m_size));
+        public override Bounds bounds => Renderer.WorldBounds(transform, new Bounds(center, size));
     }
 
     public sealed class Camera : Behaviour
